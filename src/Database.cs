@@ -113,7 +113,7 @@ namespace EdgeExport
 			writer.WriteLine("</DL><p>");
 		}
 
-		// The ItemId of the folder holding an item; null at the top, where orphans go too.
+		// The ItemId of an item's folder; null at the top, where orphans go too.
 		private byte[] Parent(Dictionary<string, byte[]> item)
 		{
 			return favorites.FirstOrDefault(f => Number(f["IsFolder"]) != 0 && f["ItemId"].SequenceEqual(item["ParentId"]))?["ItemId"];

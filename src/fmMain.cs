@@ -10,7 +10,7 @@ namespace EdgeExport
 		public fmMain()
 		{
 			InitializeComponent();
-			txtInput.Text = Utilities.GetFullIconPath(@"Data\nouser1\120712-0049\DBStore\spartan.edb");
+			txtInput.Text = Environment.ExpandEnvironmentVariables(@"%USERPROFILE%\AppData\Local\Packages\Microsoft.MicrosoftEdge_8wekyb3d8bbwe\AC\MicrosoftEdge\User\Default\DataStore\Data\nouser1\120712-0049\DBStore\spartan.edb");
 		}
 
 		private void btnExport_Click(object sender, EventArgs e)

@@ -1,4 +1,4 @@
-/* A stand-in for Windows' esent.dll, the ESE engine: its database is an SQLite file. Only the calls src/Database.cs makes. */
+/* A stand-in for Windows' esent.dll (ESE) over SQLite: only the calls src/Database.cs makes. */
 #include <sqlite3.h>
 #include <string.h>
 
@@ -6,7 +6,7 @@ typedef unsigned int ULONG;
 
 static sqlite3 *database;
 
-/* Opens the file read-only, with the backslashes of its Windows path as slashes. */
+/* Read-only; the Windows path's backslashes become slashes. */
 int JetOpenDatabase(void *sesid, const char *file, const char *connect, ULONG *dbid, ULONG grbit)
 {
 	char path[4096] = "";
@@ -47,7 +47,7 @@ int JetCloseTable(void *sesid, sqlite3_stmt *tableid)
 	return sqlite3_finalize(tableid);
 }
 
-/* The columnid is the column's position in the row. */
+/* The columnid is the column's position. */
 int JetGetTableColumnInfo(void *sesid, sqlite3_stmt *tableid, const char *column, ULONG *result, ULONG cbMax, ULONG infoLevel)
 {
 	for(result[1] = 0; result[1] < (ULONG)sqlite3_column_count(tableid); result[1]++)

@@ -28,7 +28,7 @@ namespace EdgeExport.Tests
 			"</DL><p>",
 		};
 
-		// A stand-in database in a DataStore-shaped folder with an icon, its path as Windows writes it.
+		// A stand-in database with an icon, its path as Windows writes it.
 		private static string MakeDatabase(string name, string titleColumn)
 		{
 			string dataStore = Path.Combine(Folder, name, "DataStore"), db = dataStore + "/Data/nouser1/120712-0049/DBStore/spartan.edb";
