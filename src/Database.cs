@@ -91,19 +91,19 @@ namespace EdgeExport
 			writer.WriteLine("<META HTTP-EQUIV=\"Content-Type\" CONTENT=\"text/html; charset=UTF-8\">");
 			writer.WriteLine("<TITLE>Bookmarks</TITLE>");
 			writer.WriteLine("<H1>Bookmarks</H1>");
-			WriteFolder(writer, null);
+			WriteFolder(writer, favorites.ToLookup(Parent), null);
 		}
 
-		private void WriteFolder(StreamWriter writer, byte[] folderId)
+		private void WriteFolder(StreamWriter writer, ILookup<byte[], Dictionary<string, byte[]>> children, byte[] folderId)
 		{
 			writer.WriteLine("<DL><p>");
-			foreach(var item in favorites.Where(f => Parent(f) == folderId).OrderBy(f => Number(f["OrderNumber"])))
+			foreach(var item in children[folderId].OrderBy(f => Number(f["OrderNumber"])))
 			{
 				string date = Utilities.ToEpoch(Number(item["DateUpdated"])).ToString(), title = WebUtility.HtmlEncode(Encoding.Unicode.GetString(item["Title"]));
 				if(Number(item["IsFolder"]) != 0)
 				{
 					writer.WriteLine("<DT><H3 ADD_DATE=\"{0}\">{1}</H3>", date, title);
-					WriteFolder(writer, item["ItemId"]);
+					WriteFolder(writer, children, item["ItemId"]);
 					continue;
 				}
 				string icon = Utilities.GetFullIconPath(databasePath, Encoding.Unicode.GetString(item["FaviconFile"]));

@@ -47,7 +47,6 @@ int JetCloseTable(void *sesid, sqlite3_stmt *tableid)
 	return sqlite3_finalize(tableid);
 }
 
-/* The columnid is the column's position. */
 int JetGetTableColumnInfo(void *sesid, sqlite3_stmt *tableid, const char *column, ULONG *result, ULONG cbMax, ULONG infoLevel)
 {
 	for(result[1] = 0; result[1] < (ULONG)sqlite3_column_count(tableid); result[1]++)
