@@ -134,8 +134,7 @@ namespace EdgeExport
 			// Let's convert this to epoch format
 			DateTime origin = new DateTime(1970, 1, 1);
 			TimeSpan diff = dateTime.ToUniversalTime() - origin;
-			var epoch = (long)diff.TotalSeconds;
-			return epoch;
+			return (long)diff.TotalSeconds;
 		}
 	}
 }
