@@ -68,9 +68,9 @@ namespace EdgeExport
 					if((!String.IsNullOrEmpty(process.MainWindowTitle)) && version.Major >= 42)
 					{
 						int extraProcesses = 0;
-						foreach(var process2 in Process.GetProcessesByName("MicrosoftEdgeCP"))
+						foreach(var contentProcess in Process.GetProcessesByName("MicrosoftEdgeCP"))
 						{
-							if(process2.SessionId == localProcess.SessionId)
+							if(contentProcess.SessionId == localProcess.SessionId)
 							{
 								++extraProcesses;
 							}
